@@ -1,0 +1,12 @@
+namespace Welberia.Launcher;
+
+/// <summary>
+/// Describes one release file by path, size and checksum; Drive is optional.
+/// </summary>
+internal sealed record ReleaseFile(string Path, long Size, string Sha256, DriveFile? Drive = null);
+
+internal sealed record ReleaseManifest(
+    int FormatVersion,
+    string GameVersion,
+    string Executable,
+    ReleaseFile[] Files);
