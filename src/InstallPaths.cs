@@ -9,6 +9,8 @@ namespace Welberia.Launcher;
 
 sealed record InstallJournalEntry(string Path, string StageName, bool HadPrevious, bool Remove);
 
+sealed record InstallJournal(string TransactionId, InstallJournalEntry[] Entries);
+
 sealed class InstallPaths
 {
     static readonly Regex Devices = new("^(CON|PRN|AUX|NUL|COM[1-9¹²³]|LPT[1-9¹²³]|CONIN\\$|CONOUT\\$)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);

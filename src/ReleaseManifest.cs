@@ -10,3 +10,9 @@ internal sealed record ReleaseManifest(
     string GameVersion,
     string Executable,
     ReleaseFile[] Files);
+
+/// <summary>
+/// The base release shipped with the launcher: one zip archive, its version, its executable and
+/// the size of its unpacked files.
+/// </summary>
+internal sealed record ArchiveRelease(string Version, string Executable, long UnpackedSize, ReleaseFile Archive);
