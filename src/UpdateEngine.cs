@@ -32,29 +32,29 @@ internal sealed partial class UpdateEngine(
         Directory.CreateDirectory(paths.State);
         // All work happens under the folder lock and after recovery, so the check never runs
         // against a half-applied journal.
-        using(@Lock(paths)) {
+        using(Lock(paths)) {
             Recover(paths);
             List< ReleaseFile > changed = new List< ReleaseFile >();
             List< string > removed = new List< string >();
             InstalledRelease? installed = JsonFile.Read< InstalledRelease >(paths.Metadata);
             // Paths compare case-insensitively, matching how Windows resolves game files.
             HashSet< string > desired = new HashSet< string >(
-                manifest.Files.Select((ReleaseFile @file) => @file.Path),
+                manifest.Files.Select(file => file.Path),
                 StringComparer.OrdinalIgnoreCase
             );
-            long total = manifest.Files.Sum((ReleaseFile @file) => @file.Size);
+            long total = manifest.Files.Sum(file => file.Size);
             long checkedBytes = 0;
             int index = 0;
-            foreach(ReleaseFile @file in manifest.Files) {
+            foreach(ReleaseFile file in manifest.Files) {
                 token.ThrowIfCancellationRequested();
                 index++;
-                progress?.Report(new InstallProgress("Проверка файлов", @file.Path, checkedBytes, total, index, manifest.Files.Length));
-                string path = paths.GameFile(@file.Path);
-                if(Directory.Exists(path)) throw new IOException("На месте файла находится папка: " + @file.Path);
+                progress?.Report(new InstallProgress("Проверка файлов", file.Path, checkedBytes, total, index, manifest.Files.Length));
+                string path = paths.GameFile(file.Path);
+                if(Directory.Exists(path)) throw new IOException("На месте файла находится папка: " + file.Path);
                 // A file counts as changed if it is missing, has another size, or has another
                 // SHA256; a folder in its place is an error rather than a change.
-                if(!await Matches(path, @file.Size, @file.Sha256, token)) changed.Add(@file);
-                checkedBytes += @file.Size;
+                if(!await Matches(path, file.Size, file.Sha256, token)) changed.Add(file);
+                checkedBytes += file.Size;
             }
             // An old managed file is scheduled for removal only if it is absent from the manifest
             // and still matches its recorded hash, so files the user edited are left in place.
@@ -91,39 +91,39 @@ internal sealed partial class UpdateEngine(
             // already staged counts as 60 MB. Min guards against a staged file longer than
             // expected.
             long localBytes = 0;
-            foreach(ReleaseFile @file in plan.Changed) {
-                FileInfo part = new FileInfo(paths.Part(StageName(@file.Path, @file.Sha256)));
-                localBytes += @file.Size - (part.Exists ? Math.Min(@file.Size, part.Length) : 0);
+            foreach(ReleaseFile file in plan.Changed) {
+                FileInfo part = new FileInfo(paths.Part(StageName(file.Path, file.Sha256)));
+                localBytes += file.Size - (part.Exists ? Math.Min(file.Size, part.Length) : 0);
             }
             RequireFreeSpace(paths, localBytes);
             long total = plan.DownloadBytes;
             long downloaded = 0;
             int index = 0;
-            foreach(ReleaseFile @file in plan.Changed) {
+            foreach(ReleaseFile file in plan.Changed) {
                 token.ThrowIfCancellationRequested();
                 // Captured per file because the progress lambda may run after index has moved on.
                 int position = ++index;
-                string part = paths.Part(StageName(@file.Path, @file.Sha256));
-                await Download(@file, part,
+                string part = paths.Part(StageName(file.Path, file.Sha256));
+                await Download(file, part,
                     (count) => progress?.Report(new InstallProgress(
-                        "Загрузка", @file.Path, downloaded + count, total, position, plan.Changed.Length
+                        "Загрузка", file.Path, downloaded + count, total, position, plan.Changed.Length
                     )),
                     token
                 );
                 // The full size is added even when the file resumed, since the callback reports
                 // bytes from the start of the file.
-                downloaded += @file.Size;
+                downloaded += file.Size;
             }
             token.ThrowIfCancellationRequested();
             progress?.Report(new InstallProgress("Применение обновления", "", total, total, index, plan.Changed.Length));
             List< InstallJournalEntry > entries = new List< InstallJournalEntry >();
-            foreach(ReleaseFile @file in plan.Changed) {
-                string path = paths.GameFile(@file.Path);
+            foreach(ReleaseFile file in plan.Changed) {
+                string path = paths.GameFile(file.Path);
                 // Checked again before journaling, since the folder may have changed while
                 // downloading.
-                if(Directory.Exists(path)) throw new IOException("На месте файла находится папка: " + @file.Path);
+                if(Directory.Exists(path)) throw new IOException("На месте файла находится папка: " + file.Path);
                 entries.Add(new InstallJournalEntry(
-                    @file.Path, StageName(@file.Path, @file.Sha256), File.Exists(path), false
+                    file.Path, StageName(file.Path, file.Sha256), File.Exists(path), false
                 ));
             }
             foreach(ManagedFile old in installed?.ManagedFiles ?? [ ]) {
@@ -135,7 +135,7 @@ internal sealed partial class UpdateEngine(
                 }
             }
             ManagedFile[] managed = plan.Manifest.Files
-                .Select((ReleaseFile @file) => new ManagedFile(@file.Path, @file.Size, @file.Sha256))
+                .Select(file => new ManagedFile(file.Path, file.Size, file.Sha256))
                 .ToArray();
             // The new metadata lists every manifest file, not only the changed ones.
             Commit(paths, plan.Manifest.GameVersion, plan.Manifest.Executable, managed, entries, token);
