@@ -119,20 +119,20 @@ static class JsonFile
     }
 }
 
-sealed record LauncherConfig(string DefaultInstallPath, string PreferencesPath, string Manifest, string DriveApiKey, ArchiveRelease BaseRelease)
+sealed record LauncherConfig(string DefaultInstallPath, string PreferencesPath, string Manifest, string DriveApiKey, ArchiveRelease? BaseRelease)
 {
     public bool CanCheckRelease => Manifest.Length != 0;
 
     public static LauncherConfig Load()
     {
-        System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-        var metadata = assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>().ToArray();
+        Assembly assembly = Assembly.GetExecutingAssembly();
+        var metadata = assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToArray();
         using Stream? baseStream = assembly.GetManifestResourceStream("WELBERIA.BaseRelease");
-        ArchiveRelease? base_ = baseStream == null ? null : JsonSerializer.Deserialize<ArchiveRelease>(baseStream, JsonFile.Options);
+        ArchiveRelease? baseRelease = baseStream == null ? null : JsonSerializer.Deserialize<ArchiveRelease>(baseStream, JsonFile.Options);
         string appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RaidIntoDarkness");
         // Absent metadata entries become empty strings, which turns off release checks through
         // CanCheckRelease.
-        return new(Path.Combine(appData, "Game"), Path.Combine(appData, "Launcher", "preferences.json"), metadata.FirstOrDefault(entry => entry.Key == "DriveManifest")?.Value ?? "", metadata.FirstOrDefault(entry => entry.Key == "DriveApiKey")?.Value ?? "", base_!);
+        return new(Path.Combine(appData, "Game"), Path.Combine(appData, "Launcher", "preferences.json"), metadata.FirstOrDefault(entry => entry.Key == "DriveManifest")?.Value ?? "", metadata.FirstOrDefault(entry => entry.Key == "DriveApiKey")?.Value ?? "", baseRelease);
     }
 }
 
