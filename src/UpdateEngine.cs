@@ -184,9 +184,9 @@ internal sealed partial class UpdateEngine(
                 foreach(ZipArchiveEntry entry in zip.Entries) {
                     token.ThrowIfCancellationRequested();
                     string raw = entry.FullName.Replace('\\', '/');
-                    // 0x400 is the Windows reparse-point attribute and 0xA000 in the high Unix
-                    // mode bits is a symlink; either could place files outside the game folder.
-                    if((entry.ExternalAttributes & 0x400) != 0 || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) {
+                    // A Windows reparse point, or 0xA000 in the high Unix mode bits (a symlink),
+                    // could place files outside the game folder.
+                    if((entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0 || (entry.ExternalAttributes >> 16 & 0xF000) == 0xA000) {
                         throw new InvalidDataException("Архив содержит ссылку на другой файл.");
                     }
                     if(raw.EndsWith('/')) {
