@@ -461,8 +461,8 @@ public partial class MainWindow : Window
             (double)progress.Completed / progress.Total, 0, 1);
         TransferProgress.Visibility = Visibility.Visible;
         TransferProgress.Value = ratio;
-        var increment = progress.Count == 0 ? "" : $"{progress.Index} / {progress.Count} · ";
-        SetStatus($"{progress.Phase} · {ratio:P0}", increment + progress.Path);
+        var counter = progress.Count == 0 ? "" : $"{progress.Index} / {progress.Count} · ";
+        SetStatus($"{progress.Phase} · {ratio:P0}", counter + progress.Path);
         // Cancel is hidden during these phases, once files are being written into the install
         // folder.
         if (progress.Phase is "Применение обновления" or "Установка игры")
