@@ -1,6 +1,5 @@
 using System.IO;
 using System.IO.Compression;
-using System.Net.Http;
 using System.Security.Cryptography;
 
 namespace Welberia.Launcher;
